@@ -913,7 +913,7 @@ public class NtpiReader : IDisposable
                     result.FileEntries.AddRange(entries);
                 }
             },
-            onRegion6: (offset, size) =>
+            onRegion6Offset: (offset, size) =>
             {
                 result.Regions.Add((RegionType.Region6, size));
             },
@@ -971,7 +971,7 @@ public class NtpiReader : IDisposable
                         keyMapData = payload;
                 }
             },
-            onRegion6: (offset, size) =>
+            onRegion6Offset: (offset, size) =>
             {
                 region6Offset = offset;
                 region6Size = size;

@@ -118,7 +118,7 @@ public sealed class Lzma2Compressor : ILzma2Compressor
         // view shares the input array rather than copying it.
         using var compressedMs = new MemoryStream(data, HeaderSize, payloadSize);
         // A single-byte properties array selects SharpCompress's LZMA2 decoder.
-        using var lzmaStream = LzmaStream.Create(new byte[1], compressedMs, endMarkerMode: false);
+        using var lzmaStream = LzmaStream.Create(new byte[1], compressedMs, leaveOpen: false);
         lzmaStream.CopyTo(outputStream);
     }
 
@@ -145,7 +145,7 @@ public sealed class Lzma2Compressor : ILzma2Compressor
         using var compressedMs = new MemoryStream(data, HeaderSize + 5, lzmaDataSize);
         // The decoder is given both the compressed length and the expected output length because
         // the stream carries no end marker.
-        using var lzmaStream = LzmaStream.Create(properties, compressedMs, lzmaDataSize, (long)originalSize, endMarkerMode: false);
+        using var lzmaStream = LzmaStream.Create(properties, compressedMs, lzmaDataSize, (long)originalSize, leaveOpen: false);
         lzmaStream.CopyTo(outputStream);
     }
 

@@ -166,7 +166,7 @@ internal class NtpiRegionBuilder
                         // FileIndex is the last XML section; nextFor points at Region 6 (the blob packed after us).
                         nextFor = new RegionHeader
                         {
-                            RegionType = (ulong)RegionType.RecoveryData,
+                            RegionType = (ulong)RegionType.Region6,
                             RegionSize = (ulong)region6Length
                         };
                     }
