@@ -21,7 +21,11 @@ public sealed class InputDialog : Window
         var cancel = new Button { Content = "Cancel", IsCancel = true };
         ok.Click += (_, _) => Close(box.Text);
         cancel.Click += (_, _) => Close(null);
-        Opened += (_, _) => box.Focus();
+        Opened += (_, _) =>
+        {
+            box.Focus();
+            box.SelectAll();
+        };
 
         Content = new StackPanel
         {
