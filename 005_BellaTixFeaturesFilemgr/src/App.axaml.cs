@@ -18,13 +18,20 @@ public class App : Application
     }
 
     /// <summary>
-    /// The main window: the file manager page over its view model.
+    /// The main window: the file manager page over its view model, which takes its pickers,
+    /// launcher and dialogs' owner from this window.
     /// </summary>
-    public static Window CreateMainWindow() => new()
+    public static Window CreateMainWindow()
     {
-        Title = "BellaTix",
-        Width = 1000,
-        Height = 840,
-        Content = new FilemgrView { DataContext = new FilemgrViewModel() }
-    };
+        var viewModel = new FilemgrViewModel();
+        var window = new Window
+        {
+            Title = "BellaTix",
+            Width = 1000,
+            Height = 840,
+            Content = new FilemgrView { DataContext = viewModel }
+        };
+        viewModel.TopLevel = window;
+        return window;
+    }
 }

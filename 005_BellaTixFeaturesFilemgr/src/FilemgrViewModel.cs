@@ -3,9 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
 using BellaTix.Assets;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -259,7 +257,8 @@ public partial class FilemgrViewModel : ObservableObject
         return folders.Count == 0 ? null : folders[0].TryGetLocalPath();
     }
 
-    private static TopLevel? TopLevel => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+    /// <summary>The main window, which gives the pickers, the launcher and the dialogs' owner.</summary>
+    public TopLevel? TopLevel { get; set; }
 
     private async Task AskAndRunAsync(string title, string text, Func<string, string> command)
     {

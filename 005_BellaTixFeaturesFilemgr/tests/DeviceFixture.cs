@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
@@ -21,11 +20,7 @@ public abstract class DeviceFixture : IDisposable
     protected Window Window = null!;
     protected FilemgrViewModel Vm = null!;
 
-    private static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new();
-
-    /// <summary>The program's App, under a desktop lifetime whose main window each test sets.</summary>
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure(() => new App { ApplicationLifetime = Lifetime }).UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     protected DeviceFixture()
     {
@@ -60,7 +55,6 @@ public abstract class DeviceFixture : IDisposable
     protected async Task StartAsync()
     {
         Window = App.CreateMainWindow();
-        Lifetime.MainWindow = Window;
         Window.Show();
         Vm = (FilemgrViewModel)((Control)Window.Content!).DataContext!;
         await Vm.RefreshCommand.ExecutionTask!;
@@ -80,8 +74,11 @@ public abstract class DeviceFixture : IDisposable
     /// <summary>Runs a command that asks for a name and answers its dialog from the keyboard.</summary>
     protected async Task AnswerAsync(Task command, string? text)
     {
-        while (Window.OwnedWindows.Count == 0)
+        for (int i = 0; Window.OwnedWindows.Count == 0; i++)
+        {
+            Assert.True(i < 1000, "no dialog was shown");
             Dispatcher.UIThread.RunJobs();
+        }
         var dialog = Window.OwnedWindows[0];
         Dispatcher.UIThread.RunJobs();
         if (text == null)
