@@ -24,7 +24,7 @@ public class GlassCard : Border
         BorderBrush = EdgeBrush;
         BorderThickness = new Thickness(1);
         CornerRadius = new CornerRadius(16);
-        Padding = new Thickness(15);
+        Padding = new Thickness(4);
     }
 
     public bool IsInteractive
