@@ -339,7 +339,7 @@ public partial class FilemgrViewModel : ObservableObject
             Console.Error.WriteLine($"adb {string.Join(' ', args)}: {(await error).Trim()}");
             return null;
         }
-        catch (System.ComponentModel.Win32Exception ex)
+        catch (Win32Exception ex)
         {
             Console.Error.WriteLine($"adb could not be started: {ex.Message}");
             return null;
