@@ -27,15 +27,7 @@ internal sealed class OppReader
     public ValueTask<OppMetadata> ReadMetadataFromStreamAsync(Stream stream, CancellationToken cancellationToken) =>
         new(Task.Run(() => ReadMetadataFromStream(stream), cancellationToken));
 
-    public OppArchive ParseFromStream(Stream stream)
-    {
-        var (parser, metadata) = Open(stream);
-        var entries = parser.ParseEntries(stream, stream.Length, metadata, _cryptoProvider!);
-        _logger.Information($"{entries.Count} entries");
-        foreach (var entry in entries)
-            _logger.Debug($"Entry {entry.Name}: {entry.Size} bytes");
-        return new OppArchive { Metadata = metadata, Entries = entries };
-    }
+    public OppArchive ParseFromStream(Stream stream) => Parse(stream).Archive;
 
     public Task<OppArchive> ParseFromStreamAsync(Stream stream, CancellationToken cancellationToken) =>
         Task.Run(() => ParseFromStream(stream), cancellationToken);
@@ -81,11 +73,21 @@ internal sealed class OppReader
         return (parser, parser.ParseMetadata(stream, stream.Length, _cryptoProvider!));
     }
 
+    /// <summary>The archive, with the parser that read it, for the steps that extract its entries.</summary>
+    private (IOppFormatParser Parser, OppArchive Archive) Parse(Stream stream)
+    {
+        var (parser, metadata) = Open(stream);
+        var entries = parser.ParseEntries(stream, stream.Length, metadata, _cryptoProvider!);
+        _logger.Information($"{entries.Count} entries");
+        foreach (var entry in entries)
+            _logger.Debug($"Entry {entry.Name}: {entry.Size} bytes");
+        return (parser, new OppArchive { Metadata = metadata, Entries = entries });
+    }
+
     private OppExtractResult Extract(Stream stream, string outputDir, OppExtractOptions? options,
         IProgress<OppExtractProgress>? progress, CancellationToken cancellationToken)
     {
-        var archive = ParseFromStream(stream);
-        var parser = ParserRegistry.GetParser(archive.Metadata.Format);
+        var (parser, archive) = Parse(stream);
         string keyId = options?.KeyId ?? archive.Metadata.KeyId!;
         string fullOutputDir = Path.GetFullPath(outputDir);
         Directory.CreateDirectory(fullOutputDir);
@@ -111,8 +113,7 @@ internal sealed class OppReader
 
     private OppVerifyResult Verify(Stream stream, IProgress<OppVerifyProgress>? progress, CancellationToken cancellationToken)
     {
-        var archive = ParseFromStream(stream);
-        var parser = ParserRegistry.GetParser(archive.Metadata.Format);
+        var (parser, archive) = Parse(stream);
         var results = new List<OppVerifyEntry>();
         foreach (var entry in archive.Entries)
         {

@@ -236,11 +236,7 @@ public partial class FilemgrViewModel : ObservableObject
         : PullAsync(entry, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
 
     [RelayCommand]
-    private async Task ExtractToCustomDir(FileEntry? entry)
-    {
-        if (entry != null && await PickFolderAsync() is { } folder)
-            await PullAsync(entry, folder);
-    }
+    private Task ExtractToCustomDir(FileEntry? entry) => Export(entry);
 
     /// <summary>Pulls an entry into a local folder, which is made when missing.</summary>
     public async Task<bool> PullAsync(FileEntry entry, string localFolder)
