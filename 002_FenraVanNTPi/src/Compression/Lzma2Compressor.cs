@@ -47,7 +47,7 @@ public sealed class Lzma2Compressor : ILzma2Compressor
         int payloadSize = (int)header.ProcessedSize;
         // A zero, oversized or truncating ProcessedSize falls back to everything after the header.
         // A value above int.MaxValue casts to a negative number and takes the same fallback.
-        if (payloadSize <= 0 || HeaderSize + payloadSize > data.Length)
+        if (payloadSize <= 0 || payloadSize > data.Length - HeaderSize)
             payloadSize = data.Length - HeaderSize; // Fallback to rest of data
 
         byte[] decompressed;
