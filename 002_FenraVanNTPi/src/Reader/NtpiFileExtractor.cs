@@ -26,8 +26,8 @@ internal class NtpiFileExtractor
     /// </summary>
     public byte[] ExtractFileFromRegion6(byte[] region6Data, int region6Offset, KeyMapKeyProvider keyMapProvider, FileEntry entry)
     {
-        long estimatedSize = Math.Max((int)entry.OriginalLength, (int)entry.Length);
-        var resultRental = ArrayPool<byte>.Shared.Rent((int)estimatedSize);
+        int estimatedSize = Math.Max((int)entry.OriginalLength, (int)entry.Length);
+        var resultRental = ArrayPool<byte>.Shared.Rent(estimatedSize);
         int resultLength = 0;
 
         try
@@ -45,7 +45,7 @@ internal class NtpiFileExtractor
             while (segmentOffset < segmentLimit)
             {
                 // Bounds check for the segment NtEncodeHeader
-                if (segmentOffset + 112L > region6Data.Length)
+                if (segmentOffset + NtEncodeHeader.Size > region6Data.Length)
                 {
                     throw new InvalidFormatException($"NtEncodeHeader for file '{entry.Name}' at offset {segmentOffset} exceeds Region6 boundaries.");
                 }
@@ -60,7 +60,7 @@ internal class NtpiFileExtractor
                 keyMapProvider.GetKey(entry.KeyIndex, segmentIndex, segmentKey);
 
                 long origSize = (long)StructHelper.ReadNtEncodeOriginalSize(region6Data, (int)segmentOffset);
-                if (segmentOffset + 112L + origSize > region6Data.Length)
+                if (segmentOffset + NtEncodeHeader.Size + origSize > region6Data.Length)
                 {
                     throw new InvalidFormatException($"Encrypted data for file '{entry.Name}' at offset {segmentOffset} exceeds Region6 boundaries.");
                 }
@@ -71,23 +71,23 @@ internal class NtpiFileExtractor
                 byte[]? encryptedDataBuffer = null;
                 try
                 {
-                    Buffer.BlockCopy(region6Data, (int)segmentOffset + 112, segEncRental, 0, segEncLength);
+                    Buffer.BlockCopy(region6Data, (int)segmentOffset + NtEncodeHeader.Size, segEncRental, 0, segEncLength);
                     encryptedDataBuffer = segEncLength == segEncRental.Length ? segEncRental : segEncRental.AsSpan(0, segEncLength).ToArray();
 
                     var decryptedData = _cryptoProvider.Decrypt(encryptedDataBuffer, segmentKey, zeroIv);
-                    var segmentCompressed = _compressor.Decompress(decryptedData);
+                    var segmentDecompressed = _compressor.Decompress(decryptedData);
 
                     // Ensure capacity and append
-                    if (resultLength + segmentCompressed.Length > resultRental.Length)
+                    if (resultLength + segmentDecompressed.Length > resultRental.Length)
                     {
-                        int newSize = Math.Max(resultRental.Length * 2, resultLength + segmentCompressed.Length);
+                        int newSize = Math.Max(resultRental.Length * 2, resultLength + segmentDecompressed.Length);
                         var newRental = ArrayPool<byte>.Shared.Rent(newSize);
                         Buffer.BlockCopy(resultRental, 0, newRental, 0, resultLength);
                         ArrayPool<byte>.Shared.Return(resultRental);
                         resultRental = newRental;
                     }
-                    Buffer.BlockCopy(segmentCompressed, 0, resultRental, resultLength, segmentCompressed.Length);
-                    resultLength += segmentCompressed.Length;
+                    Buffer.BlockCopy(segmentDecompressed, 0, resultRental, resultLength, segmentDecompressed.Length);
+                    resultLength += segmentDecompressed.Length;
                 }
                 finally
                 {
@@ -95,7 +95,7 @@ internal class NtpiFileExtractor
                 }
 
                 // Advance to next segment (NtEncodeHeader + encrypted data block)
-                segmentOffset += 112L + origSize;
+                segmentOffset += NtEncodeHeader.Size + origSize;
                 segmentIndex++;
             }
 
