@@ -786,7 +786,7 @@ public class NtpiReader : IDisposable
         if (maxDegreeOfParallelism > 1 && totalFiles > 1)
         {
             // Parallel extraction using Parallel.For for decryption+decompression
-            var parallelOptions = new System.Threading.Tasks.ParallelOptions
+            var parallelOptions = new ParallelOptions
             {
                 MaxDegreeOfParallelism = maxDegreeOfParallelism
             };
@@ -795,7 +795,7 @@ public class NtpiReader : IDisposable
             // an out-of-directory entry, reach the caller wrapped in an AggregateException. The
             // sequential path throws them directly. Files finished before the failure stay on
             // disk.
-            System.Threading.Tasks.Parallel.For(0, fileEntries.Count, parallelOptions, i =>
+            Parallel.For(0, fileEntries.Count, parallelOptions, i =>
             {
                 var entry = fileEntries[i];
                 var data = _fileExtractor.ExtractFileFromRegion6(
@@ -823,7 +823,7 @@ public class NtpiReader : IDisposable
 
                 // Interlocked keeps the count right across workers. Reports can arrive out of
                 // order, so a later report may carry a lower CompletedFiles than an earlier one.
-                var completed = System.Threading.Interlocked.Increment(ref completedFiles);
+                var completed = Interlocked.Increment(ref completedFiles);
                 progress?.Report(new NtpiExtractionProgress
                 {
                     TotalFiles = totalFiles,
@@ -925,10 +925,9 @@ public class NtpiReader : IDisposable
     /// <summary>
     /// Core async unpack implementation using <see cref="Stream"/> for extraction.
     /// <para>
-    /// Walks the region chain with streaming I/O to write non-FileIndex regions
-    /// (KeyMap, ConData, XMLData, PkgData, FWEvent, MiscData) directly to disk.
-    /// Reads FileIndex entirely to parse file metadata, then reads Region6 data
-    /// for extraction.
+    /// Walks the region chain with streaming I/O to write every region with a payload,
+    /// FileIndex included, directly to disk. Reads FileIndex back to parse file metadata,
+    /// then reads Region6 data for extraction.
     /// </para>
     /// </summary>
     /// <param name="stream">The NTPI file stream (seekable).</param>
@@ -954,7 +953,7 @@ public class NtpiReader : IDisposable
         long region6Size = 0;
         byte[]? keyMapData = null;
 
-        // Walk region chain with streaming I/O — writes non-FileIndex regions to disk directly
+        // Walk region chain with streaming I/O — writes every region with a payload to disk directly
         await _regionWalker.WalkRegionChainStreamingAsync(
             stream, header, keyProvider,
             (type, size, payload) =>
@@ -963,8 +962,7 @@ public class NtpiReader : IDisposable
                 {
                     var fileName = type.GetDefaultFileName();
                     var filePath = Path.Combine(outputDir, fileName);
-                    // The comment above says FileIndex is skipped, but here FileIndex is written
-                    // too, and the step below reads it back from disk.
+                    // FileIndex is written too; the step below reads it back from disk.
                     File.WriteAllBytes(filePath, payload);
 
                     if (type == RegionType.KeyMap)
@@ -1051,7 +1049,7 @@ public class NtpiReader : IDisposable
             if (maxDegreeOfParallelism > 1 && totalFiles > 1)
             {
                 // Parallel extraction using Parallel.For for decryption+decompression
-                var parallelOptions = new System.Threading.Tasks.ParallelOptions
+                var parallelOptions = new ParallelOptions
                 {
                     MaxDegreeOfParallelism = maxDegreeOfParallelism,
                     CancellationToken = cancellationToken
@@ -1060,7 +1058,7 @@ public class NtpiReader : IDisposable
                 // The token is passed in ParallelOptions, so cancellation ends the loop with
                 // OperationCanceledException once running iterations finish. Failures from the
                 // body arrive wrapped in an AggregateException.
-                System.Threading.Tasks.Parallel.For(0, fileEntries.Count, parallelOptions, i =>
+                Parallel.For(0, fileEntries.Count, parallelOptions, i =>
                 {
                     var entry = fileEntries[i];
                     var data = _fileExtractor.ExtractFileFromRegion6(
@@ -1083,7 +1081,7 @@ public class NtpiReader : IDisposable
 
                     // Interlocked keeps the count right across workers. Reports can arrive out of
                     // order between threads.
-                    var completed = System.Threading.Interlocked.Increment(ref completedFiles);
+                    var completed = Interlocked.Increment(ref completedFiles);
                     progress?.Report(new NtpiExtractionProgress
                     {
                         TotalFiles = totalFiles,

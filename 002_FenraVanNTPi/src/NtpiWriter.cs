@@ -77,7 +77,7 @@ public class NtpiWriter : IDisposable
 
         // Files in subdirectories are included; each becomes an entry whose name is its path
         // relative to the input directory.
-        string[] filePaths = Directory.GetFiles(inputDir, "*", System.IO.SearchOption.AllDirectories);
+        string[] filePaths = Directory.GetFiles(inputDir, "*", SearchOption.AllDirectories);
         List<FileEntry> entries = new List<FileEntry>();
         Dictionary<string, byte[]> fileData = new Dictionary<string, byte[]>();
 
@@ -149,7 +149,7 @@ public class NtpiWriter : IDisposable
             throw new DirectoryNotFoundException("Input directory not found: " + inputDir);
         }
 
-        string[] filePaths = Directory.GetFiles(inputDir, "*", System.IO.SearchOption.AllDirectories);
+        string[] filePaths = Directory.GetFiles(inputDir, "*", SearchOption.AllDirectories);
         List<FileEntry> entries = new List<FileEntry>();
         Dictionary<string, byte[]> fileData = new Dictionary<string, byte[]>();
 

@@ -206,7 +206,7 @@ public sealed class Lzma2Compressor : ILzma2Compressor
         {
             Magic = NtDecompMagic,
             PrimaryType = 1,
-            DecompressSubtype = 2,
+            DecompressSubtype = Lzma1Subtype,
             Padding = 0,
             ProcessedSize = (ulong)processedSize,
             OriginalSize = originalSize,

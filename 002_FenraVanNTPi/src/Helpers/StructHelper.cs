@@ -23,7 +23,7 @@ public static class StructHelper
 
     public static void WriteNtpiHeader(NtpiHeader header, byte[] buffer, int offset)
     {
-        WriteMagic(header.Magic, buffer, offset, 4);
+        WriteFixedBytes(header.Magic, buffer, offset, 4);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(offset + 4), header.Padding);
         BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(offset + 8), header.VersionMajor);
         BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(offset + 16), header.VersionMinor);
@@ -58,26 +58,26 @@ public static class StructHelper
 
     public static void WriteNtDecompressHeader(NtDecompressHeader header, byte[] buffer, int offset)
     {
-        WriteMagic(header.Magic, buffer, offset, 8);
+        WriteFixedBytes(header.Magic, buffer, offset, 8);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(offset + 8), header.PrimaryType);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(offset + 12), header.DecompressSubtype);
         BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(offset + 16), header.Padding);
         BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(offset + 24), header.ProcessedSize);
         BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(offset + 32), header.OriginalSize);
-        WriteMagic(header.Padding2, buffer, offset + 40, 72);
+        WriteFixedBytes(header.Padding2, buffer, offset + 40, 72);
     }
 
     public static void WriteNtEncodeHeader(NtEncodeHeader header, byte[] buffer, int offset)
     {
-        WriteMagic(header.Magic, buffer, offset, 8);
+        WriteFixedBytes(header.Magic, buffer, offset, 8);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(offset + 8), header.PrimaryType);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(offset + 12), header.CompressSubtype);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(offset + 16), header.EncryptSubtype);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(offset + 20), header.Padding);
         BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(offset + 24), header.ProcessedSize);
         BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(offset + 32), header.OriginalSize);
-        WriteMagic(header.Key, buffer, offset + 40, 32);
-        WriteMagic(header.Iv, buffer, offset + 72, 32);
+        WriteFixedBytes(header.Key, buffer, offset + 40, 32);
+        WriteFixedBytes(header.Iv, buffer, offset + 72, 32);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(offset + 104), header.KeySize);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(offset + 108), header.IvSize);
     }
@@ -108,7 +108,7 @@ public static class StructHelper
     /// <summary>
     /// Copies a fixed-width byte field, zero-filling what the value leaves short.
     /// </summary>
-    private static void WriteMagic(byte[]? value, byte[] buffer, int offset, int width)
+    private static void WriteFixedBytes(byte[]? value, byte[] buffer, int offset, int width)
     {
         var field = buffer.AsSpan(offset, width);
         field.Clear();

@@ -151,11 +151,11 @@ internal class NtpiRegionBuilder
                     // Each section is encrypted with the version key for its own type, so the
                     // registry slot number must match the RegionType value.
                     NtpiVersionKey keys = versionKeys[(int)type];
-                    RegionHeader nextFor;
+                    RegionHeader nextHeader;
                     if (regionIndex < 4)
                     {
                         // Middle regions chain to the next XML section.
-                        nextFor = new RegionHeader
+                        nextHeader = new RegionHeader
                         {
                             RegionType = (ulong)regionsDef[regionIndex + 1].Type,
                             RegionSize = (ulong)paddedSizes[regionIndex + 1]
@@ -163,8 +163,8 @@ internal class NtpiRegionBuilder
                     }
                     else
                     {
-                        // FileIndex is the last XML section; nextFor points at Region 6 (the blob packed after us).
-                        nextFor = new RegionHeader
+                        // FileIndex is the last XML section; nextHeader points at Region 6 (the blob packed after us).
+                        nextHeader = new RegionHeader
                         {
                             RegionType = (ulong)RegionType.Region6,
                             RegionSize = (ulong)region6Length
@@ -178,7 +178,7 @@ internal class NtpiRegionBuilder
                             RegionType = (ulong)type,
                             RegionSize = (ulong)paddedSizes[regionIndex]
                         },
-                        NextHeader = nextFor,
+                        NextHeader = nextHeader,
                         RealSize = (ulong)data.Length
                     };
 
