@@ -99,13 +99,13 @@ internal static class FormatDetector
 
             // The QC tail page may fill the last 512 or the last 4096 bytes, with the magic at
             // offset 16 of that window.
-            foreach (int ps in new[] { 512, 4096 })
+            foreach (int tailSize in new[] { 512, 4096 })
             {
-                if (fileSize >= ps)
+                if (fileSize >= tailSize)
                 {
-                    stream.Position = fileSize - ps;
-                    byte[] tailData = new byte[ps];
-                    if (stream.Read(tailData, 0, ps) == ps)
+                    stream.Position = fileSize - tailSize;
+                    byte[] tailData = new byte[tailSize];
+                    if (stream.Read(tailData, 0, tailSize) == tailSize)
                     {
                         if (OfpQcTailPage.ValidateMagic(new ReadOnlySpan<byte>(tailData)))
                             return OppFormat.OfpQc;
